@@ -149,10 +149,10 @@ namespace EnderalCoopLauncher
         private async Task LoadRelease()
         {
             Release release = await Read<Release>(_api.GetAsync("release"));
-            string mine = typeof(App).Assembly.GetName().Version.ToString(3);
+            bool current = release.version == typeof(App).Assembly.GetName().Version.ToString(3);
             _checks.Add(new CheckItem {
-                Name = "Launcher", Ok = release.version == mine,
-                Detail = release.version == mine ? null : "Version " + release.version + " is available" });
+                Name = "Launcher", Ok = current,
+                Detail = current ? null : "Version " + release.version + " is available" });
         }
 
         private void ShowAdmin(AccessAdminList a_list)
