@@ -12,20 +12,20 @@ namespace EnderalCoopLauncher
 {
     public partial class App : Application
     {
-        private static Mutex _one;
+        private static Mutex _instanceMutex;
 
         protected override void OnStartup(StartupEventArgs e)
         {
             bool first;
 
-            _one = new Mutex(true, @"Local\EnderalCoopLauncher", out first);
+            _instanceMutex = new Mutex(true, @"Local\EnderalCoopLauncher", out first);
 
             //  A launch with --reopen waits briefly for the previous launcher
             //  to release the mutex instead of giving up at once.
             if (!first &&
                 Array.IndexOf(Environment.GetCommandLineArgs(), "--reopen") >= 0)
             {
-                try { first = _one.WaitOne(TimeSpan.FromSeconds(10)); }
+                try { first = _instanceMutex.WaitOne(TimeSpan.FromSeconds(10)); }
                 catch (AbandonedMutexException) { first = true; }
             }
 

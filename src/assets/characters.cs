@@ -161,7 +161,7 @@ namespace EnderalCoopLauncher
             using (FileStream f = File.OpenRead(a_file))
             using (BinaryReader r = new BinaryReader(f, Encoding.GetEncoding(1252)))
             {
-                string W() { return Encoding.GetEncoding(1252).GetString(r.ReadBytes(r.ReadUInt16())); }
+                string ReadString() { return Encoding.GetEncoding(1252).GetString(r.ReadBytes(r.ReadUInt16())); }
 
                 if (Encoding.ASCII.GetString(r.ReadBytes(13)) != "TESV_SAVEGAME")
                     return null;
@@ -170,9 +170,9 @@ namespace EnderalCoopLauncher
                 uint version = r.ReadUInt32();
                 r.ReadUInt32();                 //  save number
 
-                Header h = new Header { Name = W(), Level = (int)r.ReadUInt32(), Location = W() };
-                W();                            //  playtime
-                h.Race = W();
+                Header h = new Header { Name = ReadString(), Level = (int)r.ReadUInt32(), Location = ReadString() };
+                ReadString();                   //  playtime
+                h.Race = ReadString();
                 r.ReadUInt16();                 //  player sex
                 r.ReadSingle(); r.ReadSingle(); //  experience, next level
                 r.ReadUInt64();                 //  save time
