@@ -27,12 +27,12 @@ namespace EnderalCoopLauncher
 
         public string Title { get { return name + (suggested == "qa" ? "  ·  QA tester" : ""); } }
         public string Detail { get { return (string.IsNullOrEmpty(steamId) ? "no Steam ID" : steamId)
-            + "  ·  " + Ago(time) + (string.IsNullOrEmpty(note) ? "" : "  ·  " + note); } }
+            + "  ·  " + FormatTime(time) + (string.IsNullOrEmpty(note) ? "" : "  ·  " + note); } }
         public string GrantQaName { get { return "Grant " + name + " as QA"; } }
         public string GrantPlayerName { get { return "Grant " + name + " as player"; } }
         public string DenyName { get { return "Deny " + name; } }
 
-        public static string Ago(long a_ms)
+        public static string FormatTime(long a_ms)
         {
             DateTime time = DateTimeOffset.FromUnixTimeMilliseconds(a_ms).LocalDateTime;
             return time.ToString("MMM d, HH:mm");
@@ -53,8 +53,8 @@ namespace EnderalCoopLauncher
         private string RoleName { get { return role == "admin" ? "Admin" : role == "qa" ? "QA" : "Player"; } }
         public string Title { get { return name + "  ·  " + RoleName + (revoked ? "  ·  revoked" : ""); } }
         public string Detail { get { return (string.IsNullOrEmpty(steamId) ? "no Steam ID" : steamId)
-            + "  ·  granted " + AccessRequestRow.Ago(granted)
-            + (lastSeen.HasValue ? "  ·  seen " + AccessRequestRow.Ago(lastSeen.Value) : ""); } }
+            + "  ·  granted " + AccessRequestRow.FormatTime(granted)
+            + (lastSeen.HasValue ? "  ·  seen " + AccessRequestRow.FormatTime(lastSeen.Value) : ""); } }
         public Brush Brush { get { return (Brush)Application.Current.FindResource(revoked ? "Dim" : "Ink"); } }
         public Visibility ActionsVisibility { get { return role == "admin" ? Visibility.Collapsed : Visibility.Visible; } }
         public string RoleAction { get { return role == "qa" ? "Make player" : "Make QA"; } }
