@@ -51,9 +51,9 @@ namespace EnderalCoopLauncher
         //  raised, so a second launch means "take me to the launcher".
         private static void FocusOther()
         {
-            System.Diagnostics.Process self = System.Diagnostics.Process.GetCurrentProcess();
-            foreach (System.Diagnostics.Process process in
-                     System.Diagnostics.Process.GetProcessesByName(self.ProcessName))
+            Process self = Process.GetCurrentProcess();
+            foreach (Process process in
+                     Process.GetProcessesByName(self.ProcessName))
             {
                 if (process.Id == self.Id || process.MainWindowHandle == IntPtr.Zero)
                     continue;

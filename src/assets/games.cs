@@ -120,11 +120,11 @@ namespace EnderalCoopLauncher
             get { return string.IsNullOrEmpty(Detail) ? Visibility.Collapsed : Visibility.Visible; }
         }
 
-        public System.Windows.Media.Brush MarkBrush
+        public Brush MarkBrush
         {
-            get { return Ok == true ? (System.Windows.Media.Brush)Application.Current.Resources["Ember"] :
-                       new System.Windows.Media.SolidColorBrush(
-                           System.Windows.Media.Color.FromRgb(0xE0, 0x6A, 0x5A)); }
+            get { return Ok == true ? (Brush)Application.Current.Resources["Ember"] :
+                       new SolidColorBrush(
+                           Color.FromRgb(0xE0, 0x6A, 0x5A)); }
         }
     }
 
